@@ -36,6 +36,8 @@ namespace PMC
 			{
 				Load();
 				ReadCommands();
+				asModifierKeys = ReadKeyNames("ModifierKeys");
+				asAccessKeys = ReadKeyNames("AccessKeys");
 				sPowermadPath = ReadValue("Settings", "PowermadPath");
 			}
 			catch(Exception e)
@@ -187,8 +189,6 @@ namespace PMC
 				entry.Description = ReadValue("Commands", command);
 				commands.Add(command, entry);
 			}
-			asModifierKeys = ReadKeyNames("ModifierKeys");
-			asAccessKeys = ReadKeyNames("AccessKeys");
 			slCommands = commands;
 		}
 
