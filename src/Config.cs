@@ -64,18 +64,27 @@ namespace PMC
 			{
 				throw new ConfigException("Error while loading config file.", e);
 			}
+			finally
+			{
+				if(s != null)
+				{
+					s.Close();
+				}
+			}
 		}
 
 		public virtual void Save(string Filename)
 		{
 			try
 			{
+				// The document is written beside the old file first, so the old file is replaced
+				// only once the save has succeeded.
+				xmlDoc.Save(Filename + ".tmp");
 				if(File.Exists(Filename))
 				{
-					// The old file is deleted first, so if the save then fails, no file remains.
 					File.Delete(Filename);
 				}
-				xmlDoc.Save(Filename);
+				File.Move(Filename + ".tmp", Filename);
 			}
 			catch(Exception e)
 			{
@@ -143,9 +152,8 @@ namespace PMC
 				throw new ConfigException("Config file root node not found.");
 			}
 			// Throws NullReferenceException, not ConfigException, when the section is missing.
-			// ChildNodes also includes text and comment nodes, so their names, such as "#text",
-			// appear among the keys.
-			XmlNodeList nodes = root.SelectSingleNode(Section).ChildNodes;
+			// Only the child elements are keys; text and comment nodes are skipped.
+			XmlNodeList nodes = root.SelectSingleNode(Section).SelectNodes("*");
 			String[] Keys = new String[nodes.Count];
 
 			for(int i=0; i < nodes.Count; i++)

@@ -344,11 +344,20 @@ namespace PMC
 						sPath = sPath.Substring(0, binIndex);
 						sPath += @"\Data\LScripts\powermad.pak";
 					}
+					else
+						sPath = string.Empty;
 				}
 			}
 			catch(SecurityException)
 			{
 				// ignore
+			}
+			finally
+			{
+				if(rkKey != null)
+				{
+					rkKey.Close();
+				}
 			}
 			return sPath;
 		}

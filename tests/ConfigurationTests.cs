@@ -51,6 +51,21 @@ public class ConfigurationTests
 		Assert.Equal("", accessKeys.Items[0]);
 		Assert.Equal("A", accessKeys.Items[1]);
 		Assert.Equal(string.Empty, cfg.PowermadPath);
+
+		// A comment among the commands is no command
+		string file = Path.GetTempFileName();
+		try
+		{
+			doc.SelectSingleNode("/*/Commands").PrependChild(doc.CreateComment(" bindings "));
+			doc.Save(file);
+			Config commented = new Config(file);
+			commented.Load();
+			Assert.Equal(expected, commented.Keys("Commands").OrderBy(n => n).ToArray());
+		}
+		finally
+		{
+			File.Delete(file);
+		}
 	}
 
 	[Fact]
@@ -126,6 +141,11 @@ public class ConfigurationTests
 			Assert.Equal("Right Alt + P", RowText(read, "Screenshot"));
 			Assert.Equal("F5", RowText(read, "QuickSave"));
 			Assert.Equal("/games/pk/powermad.pak", read.PowermadPath);
+
+			// A save that fails keeps the file that is there
+			string saved = File.ReadAllText(file);
+			Assert.False(new Configuration().SaveConfig(file));
+			Assert.Equal(saved, File.ReadAllText(file));
 		}
 		finally
 		{
