@@ -406,7 +406,7 @@ namespace PMC
 			// placeholder text from then on.
 			if(txtPowermad.Text == string.Empty)
 				txtPowermad.Text = "<please select file 'powermad.pak'>";
-}
+		}
 
 		/// <summary>
 		/// Every edit, including the placeholder text, becomes the pak path used by
