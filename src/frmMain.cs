@@ -4,8 +4,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using System.IO;
 using System.Security;
-using System.Xml.XPath;
-using Pakfile;
 using Microsoft.Win32;
 
 namespace PMC
